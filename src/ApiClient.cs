@@ -959,7 +959,7 @@ namespace MyVpnWindows
             }
         }
 
-        private static VlessConfig ParseVlessFromDict(Dictionary<string, object> dict)
+        internal static VlessConfig ParseVlessFromDict(Dictionary<string, object> dict)
         {
             if (dict == null) return null;
 

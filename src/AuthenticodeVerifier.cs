@@ -3,6 +3,13 @@ using System.Runtime.InteropServices;
 
 namespace MyVpnWindows
 {
+    public enum AuthenticodeResult
+    {
+        Valid,
+        Unsigned,
+        Invalid
+    }
+
     /// <summary>
     /// Проверка Authenticode-подписи заранее скачанных файлов (WinVerifyTrust).
     /// </summary>

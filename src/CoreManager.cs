@@ -983,14 +983,14 @@ namespace MyVpnWindows
             }
         }
 
-        public static void SetSystemProxy(bool enable, string proxyServer = ProxyAddress)
+        public static void SetSystemProxy(bool isEnabled, string proxyServer = ProxyAddress)
         {
             lock (SystemProxySync)
             {
                 string backupPath = GetSystemProxyBackupPath();
                 // Disabling with no backup does nothing, so the registry is never touched unless
                 // this process changed it.
-                if (!enable)
+                if (!isEnabled)
                 {
                     if (File.Exists(backupPath))
                     {

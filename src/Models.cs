@@ -65,4 +65,24 @@ namespace MyVpnWindows
             "FREEKASSA", "USDT", "BTC", "ETH", "LTC", "XAUT"
         };
     }
+
+    public class CreatePaymentResult
+    {
+        public string OrderId { get; set; } = string.Empty;
+        public string PaymentUrl { get; set; } = string.Empty;
+        public string DirectGatewayUrl { get; set; } = string.Empty;
+        public string AmountRub { get; set; } = string.Empty;
+        public string AmountUsdt { get; set; } = string.Empty;
+    }
+
+    public class OrderStatusResult
+    {
+        public string OrderId { get; set; } = string.Empty;
+        /// <summary>
+        /// Lower case: "pending" until the service reports "paid".
+        /// </summary>
+        public string Status { get; set; } = "pending";
+        public string SubscriptionExpiresAt { get; set; } = string.Empty;
+        public SubscriptionInfo Subscription { get; set; }
+    }
 }

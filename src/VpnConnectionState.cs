@@ -1,0 +1,10 @@
+namespace MyVpnWindows
+{
+    public enum VpnConnectionState
+    {
+        Disconnected,
+        ConnectedTun,
+        ConnectedProxy,
+        FailoverDirect
+    }
+}
