@@ -5,7 +5,7 @@ set -euo pipefail
 dir="$(cd "$(dirname "$0")" && pwd)/certs"
 mkdir -p "$dir" && cd "$dir"
 if [ ! -f localhost.crt ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=MyVpnWindows test CA" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=MyVpnWindows test CA $(date +%s%N)" \
     -keyout ca.key -out ca.crt 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout localhost.key -out localhost.csr 2>/dev/null
   printf 'basicConstraints=CA:FALSE\nextendedKeyUsage=serverAuth\nsubjectAltName=DNS:localhost\n' > ext.cnf
