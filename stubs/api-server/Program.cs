@@ -2,7 +2,7 @@
 // ApiClient calls, with their request and response fields, from in-memory state seeded by
 // data.json. It is also a billing stand-in: an order stays pending until a test's own call to
 // POST /stub/orders/{id}/pay marks it paid.
-// Start: dotnet run --project stubs/api-server -- <port> <cert.pem> <key.pem>
+// Start from the repository root, once built: dotnet stubs/api-server/bin/Debug/net10.0/api-server.dll <port> <cert.pem> <key.pem>
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
