@@ -135,10 +135,13 @@ namespace MyVpnWindows
                 }
             };
 
-            // Rules match in order, so the sequence matters: DNS hijack, then the UDP 443 reject,
-            // then sniff, then the server and core bypasses, then the user rules.
+            // Rules match in order, so the sequence matters: sniff, then DNS hijack, then the UDP
+            // 443 reject, then the server and core bypasses, then the user rules.
             var routeRules = new List<Dictionary<string, object>>();
 
+            // Sniffing runs first so that the DNS hijack can match on the sniffed protocol and the
+            // user domain rules, via domain_suffix, on the sniffed hostname.
+            routeRules.Add(new Dictionary<string, object> { ["action"] = "sniff" });
             routeRules.Add(new Dictionary<string, object>
             {
                 ["protocol"] = new[] { "dns" },
@@ -151,9 +154,6 @@ namespace MyVpnWindows
                 ["port"] = new[] { 443 },
                 ["action"] = "reject"
             });
-            // Sniffing runs before the user domain rules so that domain_suffix can match on the
-            // sniffed hostname.
-            routeRules.Add(new Dictionary<string, object> { ["action"] = "sniff" });
 
             // The core's own processes go direct, so its connection to the server is not captured
             // by the tunnel again.

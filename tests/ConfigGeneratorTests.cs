@@ -49,6 +49,14 @@ namespace MyVpnWindows.Tests
         }
 
         [Fact]
+        public void DnsIsSniffedBeforeTheHijackRuleMatchesOnIt()
+        {
+            var actions = Rules(Generate(new AppSettings(), useTun: true, failover: false)).Select(r => (string)r["action"]).ToList();
+
+            Assert.True(actions.IndexOf("sniff") < actions.IndexOf("hijack-dns"));
+        }
+
+        [Fact]
         public void ProxyModeWithDomainsRoutesOnlyThoseDomains()
         {
             var config = Generate(new AppSettings
