@@ -1,4 +1,6 @@
 using System;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
@@ -23,8 +25,12 @@ namespace MyVpnWindows
         {
             // Owned from the start and held until OnExit releases it on this same UI thread. On
             // the duplicate-instance path it is not owned, so that release throws and the catch
-            // absorbs it.
-            _singleInstanceMutex = new Mutex(true, SingleInstanceMutexName, out bool created);
+            // absorbs it. Everyone may wait on and release it, so an instance started by another
+            // user can open it and reach the already-running message.
+            var mutexSecurity = new MutexSecurity();
+            mutexSecurity.AddAccessRule(new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
+                MutexRights.Synchronize | MutexRights.Modify, AccessControlType.Allow));
+            _singleInstanceMutex = new Mutex(true, SingleInstanceMutexName, out bool created, mutexSecurity);
             if (!created)
             {
                 MessageBox.Show(
