@@ -489,8 +489,8 @@ namespace MyVpnWindows
         }
 
         /// <summary>
-        /// Each picked file is selected. A row that already exists keeps its path if it has one;
-        /// otherwise a new row is inserted at the top.
+        /// Each picked .exe file is selected; other files are skipped, as in the scans. A row that
+        /// already exists keeps its path if it has one; otherwise a new row is inserted at the top.
         /// </summary>
         private void AddExeFromDisk_Click(object sender, RoutedEventArgs e)
         {
@@ -505,7 +505,7 @@ namespace MyVpnWindows
             {
                 foreach (var fileName in dialog.FileNames)
                 {
-                    if (string.IsNullOrWhiteSpace(fileName))
+                    if (string.IsNullOrWhiteSpace(fileName) || !fileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                         continue;
                     var exeName = Path.GetFileName(fileName);
                     // Recorded even when the row already exists, so the next scan finds the file
