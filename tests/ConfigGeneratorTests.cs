@@ -53,7 +53,7 @@ namespace MyVpnWindows.Tests
         {
             var actions = Rules(Generate(new AppSettings(), useTun: true, failover: false)).Select(r => (string)r["action"]).ToList();
 
-            Assert.True(actions.IndexOf("sniff") < actions.IndexOf("hijack-dns"));
+            Assert.Equal(new[] { "sniff", "hijack-dns" }, actions.Take(2));
         }
 
         [Fact]
