@@ -147,7 +147,7 @@ namespace MyVpnWindows
         /// </summary>
         private static void EmergencyRestore()
         {
-            try { CoreManager.SetSystemProxy(isEnabled: false, proxyServer: "127.0.0.1:10808"); } catch { }
+            try { CoreManager.SetSystemProxy(isEnabled: false); } catch { }
             try { CoreManager.KillOrphanedCores(); } catch { }
         }
 
@@ -161,12 +161,12 @@ namespace MyVpnWindows
                 }
                 else
                 {
-                    CoreManager.SetSystemProxy(isEnabled: false, proxyServer: "127.0.0.1:10808");
+                    CoreManager.SetSystemProxy(isEnabled: false);
                 }
             }
             catch
             {
-                try { CoreManager.SetSystemProxy(isEnabled: false, proxyServer: "127.0.0.1:10808"); } catch { }
+                try { CoreManager.SetSystemProxy(isEnabled: false); } catch { }
             }
         }
     }

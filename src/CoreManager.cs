@@ -142,7 +142,7 @@ namespace MyVpnWindows
         /// Returns false for blank hosts, ports outside 1 to 65535, timeouts or any socket error.
         /// It never throws.
         /// </summary>
-        public static async Task<bool> CheckServerReachableAsync(string host, int port, int timeoutMs = 2500)
+        public static async Task<bool> CheckServerReachableAsync(string host, int port, int timeoutMs = TcpCheckTimeoutMs)
         {
             if (string.IsNullOrWhiteSpace(host) || port <= 0 || port > 65535)
                 return false;

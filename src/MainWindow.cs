@@ -194,7 +194,7 @@ namespace MyVpnWindows
 
             // Tab 1 texts
             HeaderTitleText.Text = LocalizationManager.T("app_title");
-            CoreInfoText.Text = $"{LocalizationManager.T("core_active")} (Windows NT {_coreManager.DetectedOsMajorVersion}.x x64) | v1.1.1";
+            CoreInfoText.Text = $"{LocalizationManager.T("core_active")} (Windows NT {_coreManager.DetectedOsMajorVersion}.x x64) | v{ApiClient.CurrentVersionName}";
             OpenLanguagePickerButton.Content = LocalizationManager.T("lang_btn");
             MinimizeToTrayButton.Content = LocalizationManager.T("to_tray");
             NavConnectionTabButton.Content = LocalizationManager.T("tab_connection");
