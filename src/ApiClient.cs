@@ -882,8 +882,7 @@ namespace MyVpnWindows
                         if (lockedInstaller == null) return;
 
                         // 3) Authenticode check: a broken signature is rejected, unsigned builds are allowed.
-                        int vrc;
-                        var signResult = AuthenticodeVerifier.Verify(installerPath, out vrc);
+                        var signResult = AuthenticodeVerifier.Verify(installerPath, out _);
                         // Only AuthenticodeResult.Invalid stops the install. Every other result
                         // goes ahead.
                         if (signResult == AuthenticodeResult.Invalid)

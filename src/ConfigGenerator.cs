@@ -177,7 +177,6 @@ namespace MyVpnWindows
                 });
             }
 
-            IPAddress _;
             if (!IPAddress.TryParse(vless.Address, out _) && !string.IsNullOrWhiteSpace(vless.Address))
             {
                 // Доменное имя сервера — напрямую.
@@ -352,7 +351,7 @@ namespace MyVpnWindows
             {
                 // Адрес уже может быть IPv6-литералом: /32 валидно только для IPv4.
                 var suffix = directIp.AddressFamily == AddressFamily.InterNetworkV6 ? "/128" : "/32";
-                result.Add(directIp?.ToString() + suffix);
+                result.Add(directIp + suffix);
                 return result;
             }
 
@@ -364,12 +363,12 @@ namespace MyVpnWindows
                 {
                     if (ip.AddressFamily == AddressFamily.InterNetwork)
                     {
-                        var cidr = ip?.ToString() + "/32";
+                        var cidr = ip + "/32";
                         if (!result.Contains(cidr)) result.Add(cidr);
                     }
                     else if (ip.AddressFamily == AddressFamily.InterNetworkV6)
                     {
-                        var cidr = ip?.ToString() + "/128";
+                        var cidr = ip + "/128";
                         if (!result.Contains(cidr)) result.Add(cidr);
                     }
                 }
