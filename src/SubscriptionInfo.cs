@@ -1,6 +1,3 @@
-using System.Net.Http;
-using System.Windows;
-
 namespace MyVpnWindows
 {
     /// <summary>
