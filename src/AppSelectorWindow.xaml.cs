@@ -384,9 +384,9 @@ namespace MyVpnWindows
                 return string.Empty;
 
             var value = raw.Trim();
-            var commaIdx = value.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-            if (commaIdx > 0)
-                return value.Substring(0, commaIdx + 4).Trim().Trim('"');
+            var exeIndex = value.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+            if (exeIndex > 0)
+                return value.Substring(0, exeIndex + 4).Trim().Trim('"');
 
             return value.Trim('"');
         }
