@@ -68,24 +68,25 @@ JsonObject Subscription(User user)
     };
 }
 
-JsonNode Node(User user) => (bool)Subscription(user)["is_active"]! ? nodes[user.NodeIndex % nodes.Count]!.DeepClone() : null;
+// The account fields that the sign-in and config replies share; the node only while active.
+JsonObject Account(User user, JsonObject sub) => new JsonObject
+{
+    ["user_id"] = user.Id,
+    ["subscription_expires_at"] = sub["expires_at"]!.DeepClone(),
+    ["device_limit"] = sub["device_limit"]!.DeepClone(),
+    ["subscription"] = sub,
+    ["vless"] = (bool)sub["is_active"]! ? nodes[user.NodeIndex % nodes.Count]!.DeepClone() : null,
+    ["api_mirrors"] = data["api_mirrors"]!.DeepClone()
+};
 
 IResult Auth(User user, JsonObject body)
 {
     string token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
     user.Tokens.Add(token);
     user.Devices.Add((string)body["hwid"] ?? "");
-    var sub = Subscription(user);
-    return Results.Json(new JsonObject
-    {
-        ["user_id"] = user.Id,
-        ["device_token"] = token,
-        ["subscription_expires_at"] = sub["expires_at"]!.DeepClone(),
-        ["device_limit"] = sub["device_limit"]!.DeepClone(),
-        ["subscription"] = sub,
-        ["vless"] = Node(user),
-        ["api_mirrors"] = data["api_mirrors"]!.DeepClone()
-    });
+    var reply = Account(user, Subscription(user));
+    reply["device_token"] = token;
+    return Results.Json(reply);
 }
 
 app.MapPost("/api/v1/auth/activate-code", async (HttpRequest request) =>
@@ -134,17 +135,10 @@ app.MapGet("/api/v1/client/config", (HttpRequest request, bool? force_rotate) =>
         var sub = Subscription(user);
         if (!(bool)sub["is_active"]!) return Detail(402, "Подписка не активна.");
         if (force_rotate == true) user.NodeIndex++;
-        return Results.Json(new JsonObject
-        {
-            ["user_id"] = user.Id,
-            ["subscription_active"] = true,
-            ["subscription_expires_at"] = sub["expires_at"]!.DeepClone(),
-            ["device_limit"] = sub["device_limit"]!.DeepClone(),
-            ["has_dedicated_ip"] = sub["has_dedicated_ip"]!.DeepClone(),
-            ["subscription"] = sub,
-            ["vless"] = Node(user),
-            ["api_mirrors"] = data["api_mirrors"]!.DeepClone()
-        });
+        var reply = Account(user, sub);
+        reply["subscription_active"] = true;
+        reply["has_dedicated_ip"] = sub["has_dedicated_ip"]!.DeepClone();
+        return Results.Json(reply);
     }
 });
 
